@@ -300,11 +300,10 @@ namespace Talmelin.He
                 s.Tcp.NoDelay = true;
                 s.Tcp.SendTimeout = 1200;
                 IAsyncResult connect = s.Tcp.BeginConnect(s.Core, null, null);
-                using (connect.AsyncWaitHandle)
-                {
-                    if (!connect.AsyncWaitHandle.WaitOne(5000)) throw new TimeoutException();
-                    s.Tcp.EndConnect(connect);
-                }
+                // The wait handle is left undisposed: on .NET a connect that completes at once
+                // can hand back a shared handle, and disposing it breaks every later connect.
+                if (!connect.AsyncWaitHandle.WaitOne(5000)) throw new TimeoutException();
+                s.Tcp.EndConnect(connect);
                 lock (sync)
                 {
                     if (!ReferenceEquals(s, current)) return;
