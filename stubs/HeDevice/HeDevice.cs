@@ -185,7 +185,7 @@ namespace Talmelin.He.Stubs
                 return Lines(m.Groups[1].Value + " set to " + value);
             }
             if ((m = Regex.Match(line, @"^get audio ([012]) gain$")).Success)
-            { int ch = m.Groups[1].Value[0] - '0'; return ch == 0 ? Lines(AudioGain(1), AudioGain(2)) : Lines(AudioGain(ch)); }
+                return AudioGains(m.Groups[1].Value[0] - '0');
             if ((m = Regex.Match(line, @"^set audio ([012]) gain(?: ([+-]?\d+(?:\.\d+)?)|([+-])(\d+(?:\.\d+)?)?)$")).Success)
                 return SetAudioGain(m.Groups[1].Value[0] - '0', m);
             if ((m = Regex.Match(line, @"^set time \[(\d+),\s*(\d+),\s*(\d+),\s*(\d+),\s*(\d+),\s*(\d+)\]$")).Success)
@@ -227,6 +227,14 @@ namespace Talmelin.He.Stubs
                 if (next[c] < (c == 1 ? -79 : -60) || next[c] > (c == 1 ? 0 : 12)) return Lines("Error: out of range");
             }
             next.CopyTo(audioGain, 0);
+            return AudioGains(ch);
+        }
+
+        /// <summary>
+        /// The gain lines of one channel, or of both for channel 0.
+        /// </summary>
+        private string AudioGains(int ch)
+        {
             return ch == 0 ? Lines(AudioGain(1), AudioGain(2)) : Lines(AudioGain(ch));
         }
 

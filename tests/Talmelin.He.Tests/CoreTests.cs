@@ -1,8 +1,6 @@
 // Core jobs over TCP, through HeDriver against the stand-in.
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using Xunit;
 
 namespace Talmelin.He.Tests
@@ -106,8 +104,7 @@ namespace Talmelin.He.Tests
             for (int i = 0; i < 100; i++)
             {
                 driver.Connect("127.0.0.1", (ushort)((IPEndPoint)listener.LocalEndpoint).Port, "", 0);
-                Stopwatch clock = Stopwatch.StartNew();
-                while (driver.Result == "Connecting" && clock.ElapsedMilliseconds < 5000) Thread.Sleep(5);
+                Rig.Until(driver, () => driver.Result != "Connecting");
                 Assert.Equal("TCP connected", driver.Result);
             }
             driver.Close();

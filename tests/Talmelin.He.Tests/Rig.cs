@@ -32,12 +32,14 @@ namespace Talmelin.He.Tests
             Until(() => Driver.Result == expected);
         }
 
-        internal void Until(Func<bool> condition)
+        internal void Until(Func<bool> condition) { Until(Driver, condition); }
+
+        internal static void Until(HeDriver driver, Func<bool> condition)
         {
             Stopwatch clock = Stopwatch.StartNew();
             while (!condition())
             {
-                if (clock.ElapsedMilliseconds > 10000) throw new XunitException("Timed out; Result: " + Driver.Result);
+                if (clock.ElapsedMilliseconds > 10000) throw new XunitException("Timed out; Result: " + driver.Result);
                 Thread.Sleep(20);
             }
         }
