@@ -21,13 +21,16 @@ namespace Talmelin.He.Tests
             Until(() => Driver.Online == 1);
         }
 
+        internal const string NoPrompt = "No matching active reset prompt or invalid confirmation arguments";
+
         /// <summary>
-        /// Sends and waits for the expected Result. An unknown action first sets Result at once,
-        /// so a Result left over from an earlier step is not taken for this one.
+        /// Sends and waits for the expected Result. A refusal that changes nothing first sets
+        /// Result to another text, so neither a Result left over from an earlier step nor a job
+        /// wrongly accepted is taken for the expected one.
         /// </summary>
         internal void Send(string action, string args, string expected)
         {
-            Driver.Send("", "");
+            if (expected == NoPrompt) Driver.Send("", ""); else Driver.Send("CancelReset", "mark");
             Driver.Send(action, args);
             Until(() => Driver.Result == expected);
         }
