@@ -522,19 +522,18 @@ namespace Talmelin.He
                 // characters. The reply text itself never reaches LastReply or the cache.
                 if (job.Secret)
                 {
-                    bool tracked = job.Query;
                     bool admin = job.Wire.IndexOf("admin", StringComparison.Ordinal) >= 0;
                     // Only the current issued-password response form is cached.
                     Match password = Regex.Match(body, "^" + (admin ? "Admin" : "User") + @" password:\s*([^\r\n]{1,16})$", RegexOptions.IgnoreCase);
                     End(s, Rejected(body) ? "Credential request rejected; reconnect" : "Credential response received; reconnect");
-                    if (tracked && password.Success)
+                    if (job.Query && password.Success)
                     {
                         passwordKey = admin ? "password.admin" : "password.user";
                         passwordValue = password.Groups[1].Value;
                     }
                     reply = "[password traffic redacted]";
-                return;
-            }
+                    return;
+                }
                 reply = Safe(body);
                 // The reset reply must match the expected confirmation prompt exactly. Otherwise
                 // the session ends, because an unknown prompt state is not safe to leave open.
