@@ -578,16 +578,16 @@ namespace Talmelin.He
                 s.StaticAt = Regex.IsMatch(body, @"^IP mode:\s*static\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline) ? time.ElapsedMilliseconds : -1;
             if (Regex.IsMatch(wire, "^get audio [012] gain$"))
             {
-                int query = wire[10] - '0';
+                int ch = wire[10] - '0';
                 // The queried channels are cleared first, so a channel missing from the reply, or
                 // out of range, stays unknown rather than keeping an older value.
-                for (int channel = 1; channel <= 2; channel++) if (query == 0 || query == channel) s.GainAt[channel] = -1;
+                for (int channel = 1; channel <= 2; channel++) if (ch == 0 || ch == channel) s.GainAt[channel] = -1;
                 foreach (Match line in Regex.Matches(body, @"^(Analog|AES67) audio gain:\s*([+-]?\d+(?:\.\d+)?)\s*dB\s*$", RegexOptions.IgnoreCase | RegexOptions.Multiline))
                 {
                     // Example: "AES67 audio gain: -3.5 dB" sets Gain[2] = -3.5 and stamps
                     // GainAt[2]. It is ignored if the query asked only for channel 1.
                     int channel = string.Equals(line.Groups[1].Value, "Analog", StringComparison.OrdinalIgnoreCase) ? 1 : 2;
-                    if (query != 0 && query != channel) continue;
+                    if (ch != 0 && ch != channel) continue;
                     decimal value;
                     if (Number(line.Groups[2].Value, out value) && value >= (channel == 1 ? -79 : -60) && value <= (channel == 1 ? 0 : 12)) { s.Gain[channel] = value; s.GainAt[channel] = time.ElapsedMilliseconds; }
                 }
