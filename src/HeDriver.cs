@@ -623,13 +623,14 @@ namespace Talmelin.He
             lock (sync)
             {
                 if (!ReferenceEquals(s, current)) return;
-                // Recall can alter the entire device and makes prior DSP caches stale.
+                // A query first drops the cells it will refill.
                 if (query) InvalidateDsp(wire);
                 else
                 {
                     // A write clears every raw "dsp:" reply, and also the parsed cells its
                     // follow-up will refresh, so stale cells are never mixed with new ones.
                     RemovePrefix("dsp:");
+                    // Recall can alter the entire device and makes prior DSP caches stale.
                     if (wire.StartsWith("set preset recall "))
                     { foreach (string p in new[] { "gain.", "mute.", "level.", "mix.", "preset" }) RemovePrefix(p); }
                     else if (!string.IsNullOrEmpty(job.Follow)) InvalidateDsp(job.Follow);
